@@ -29,6 +29,7 @@ internal static class Program
         Log.Info("OPERATION=Start VERSION=" + AgentVersion.Current);
 
         var config = AgentConfig.Load();
+        Log.MinLevel = config.LogLevel;
         var device = DeviceIdentity.LoadOrCreate();
         var userSid = WindowsIdentity.GetCurrent().User?.Value ?? "UNKNOWN";
         var sessionId = Process.GetCurrentProcess().SessionId;

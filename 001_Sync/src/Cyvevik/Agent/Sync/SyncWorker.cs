@@ -15,6 +15,7 @@ public sealed class SyncWorker : BackgroundService
         _log.Info($"OPERATION=Start VERSION={AgentVersion.Current}");
         AgentPaths.EnsureDataDirs();
         var config = AgentConfig.Load();
+        _log.MinLevel = config.LogLevel;
         var device = DeviceIdentity.LoadOrCreate();
         using var api = new CyvevikApiClient(config, device, _log);
         using var queue = new EventQueue(_log);

@@ -11,6 +11,7 @@ public sealed class NetStatusWorker : BackgroundService
         _log.Info($"OPERATION=Start VERSION={AgentVersion.Current}");
         AgentPaths.EnsureDataDirs();
         var config = AgentConfig.Load();
+        _log.MinLevel = config.LogLevel;
         var device = DeviceIdentity.LoadOrCreate();
         var api = new CyvevikApiClient(config, device, _log);
 
