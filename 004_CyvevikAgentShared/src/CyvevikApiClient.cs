@@ -297,12 +297,12 @@ public sealed class CyvevikApiClient : IDisposable
                 if (ni.OperationalStatus != System.Net.NetworkInformation.OperationalStatus.Up) continue;
                 if (ni.NetworkInterfaceType == System.Net.NetworkInformation.NetworkInterfaceType.Loopback) continue;
 
-                var nameLower = ni.Description.ToLowerInvariant();
-                if (nameLower.Contains("virtual") || nameLower.Contains("hyper-v") ||
-                    nameLower.Contains("vmware") || nameLower.Contains("vbox") || nameLower.Contains("tap-") ||
-                    nameLower.Contains("wsl") || nameLower.Contains("docker")) continue;
-                var nameUpper = ni.Name.ToLowerInvariant();
-                if (nameUpper.Contains("vethernet") || nameUpper.Contains("wsl")) continue;
+                var descriptionLower = ni.Description.ToLowerInvariant();
+                if (descriptionLower.Contains("virtual") || descriptionLower.Contains("hyper-v") ||
+                    descriptionLower.Contains("vmware") || descriptionLower.Contains("vbox") || descriptionLower.Contains("tap-") ||
+                    descriptionLower.Contains("wsl") || descriptionLower.Contains("docker")) continue;
+                var nameLower = ni.Name.ToLowerInvariant();
+                if (nameLower.Contains("vethernet") || nameLower.Contains("wsl")) continue;
 
                 var props = ni.GetIPProperties();
                 bool hasGateway = false;
