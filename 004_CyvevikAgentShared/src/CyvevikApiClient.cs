@@ -54,7 +54,9 @@ public sealed class CyvevikApiClient : IDisposable
                 if (serverIsIp) tolerable |= System.Net.Security.SslPolicyErrors.RemoteCertificateNameMismatch;
 
                 // Cualquier otro error (mismatch real, fecha, cadena estructural) → rechazar.
-                if ((errors & ~tolerable) != 0)
+                // Of the chain errors only an untrusted root, as a self-signed certificate gives, is tolerable.
+                if ((errors & ~tolerable) != 0
+                    || chain?.ChainStatus.Any(s => s.Status != System.Security.Cryptography.X509Certificates.X509ChainStatusFlags.UntrustedRoot) == true)
                 {
                     _log.Warn($"OPERATION=TLS MODE=auto RESULT=Rejected ERRORS={errors}");
                     return false;

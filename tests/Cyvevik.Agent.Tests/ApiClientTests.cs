@@ -1,5 +1,9 @@
 using System.Net;
+using System.Net.Security;
 using System.Net.Sockets;
+using System.Security.Authentication;
+using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
 using Cyvevik.Agent.Shared;
 
 namespace Cyvevik.Agent.Tests;
@@ -55,5 +59,35 @@ public sealed class ApiClientTests(StubServer server) : IClassFixture<StubServer
         Assert.NotEqual(999_999, device.DeviceId);
 
         Assert.Equal(1, (await api.SubmitHwMetricsAsync(metrics))?.MetricsStored);
+    }
+
+    [Theory]
+    [InlineData(false, true)]
+    [InlineData(true, false)]
+    public async Task Auto_tls_mode_accepts_a_self_signed_certificate_but_not_an_expired_one(bool expired, bool accepted)
+    {
+        using var key = RSA.Create(2048);
+        var now = DateTimeOffset.UtcNow;
+        using var cert = new CertificateRequest("CN=127.0.0.1", key, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1)
+            .CreateSelfSigned(now.AddDays(-2), expired ? now.AddDays(-1) : now.AddDays(1));
+        var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        var serve = Task.Run(async () =>
+        {
+            using var tcp = await listener.AcceptTcpClientAsync();
+            using var tls = new SslStream(tcp.GetStream());
+            try
+            {
+                await tls.AuthenticateAsServerAsync(cert);
+                await tls.ReadAsync(new byte[4096]);
+                await tls.WriteAsync("HTTP/1.1 200 OK\r\nContent-Length: 0\r\nConnection: close\r\n\r\n"u8.ToArray());
+            }
+            catch (Exception e) when (e is IOException or AuthenticationException) { }
+        });
+        using var api = Client(TestFiles.NewDevice(), $"https://127.0.0.1:{((IPEndPoint)listener.LocalEndpoint).Port}");
+
+        Assert.Equal(accepted, await api.PingAsync());
+        await serve;
+        listener.Stop();
     }
 }
