@@ -37,7 +37,7 @@ public sealed class DeviceIdentity
     public string AgentVersionValue { get; set; } = "";
 
     /// <summary>
-    /// Loads the identity, creating it when the file is missing, unreadable or has a blank UUID,
+    /// Loads the identity, creating it when the file is missing, malformed or has a blank UUID,
     /// and rewrites it when the version or hostname changed.
     /// </summary>
     public static DeviceIdentity LoadOrCreate()
@@ -50,12 +50,12 @@ public sealed class DeviceIdentity
                 if (File.Exists(AgentPaths.DeviceFile))
                     id = JsonSerializer.Deserialize<DeviceIdentity>(File.ReadAllText(AgentPaths.DeviceFile));
             }
-            catch { }
+            catch (JsonException) { }
 
             var currentHost = GetRealHostname();
 
-            // An unreadable file counts as missing, so the device gets a new UUID and loses any
-            // stored device_id and user_id.
+            // A malformed file counts as missing, so the device gets a new UUID and loses any
+            // stored device_id and user_id. A file that cannot be read (locked) throws instead.
             if (id is null || string.IsNullOrWhiteSpace(id.DeviceUuid))
             {
                 id = new DeviceIdentity

@@ -33,7 +33,7 @@ public sealed class LocalFilesTests
     }
 
     [Fact]
-    public void DeviceIdentity_keeps_its_uuid_and_ids_across_loads()
+    public void DeviceIdentity_keeps_its_uuid_and_ids_across_loads_even_while_the_file_is_locked()
     {
         var created = TestFiles.NewDevice();
         created.DeviceId = 7;
@@ -43,6 +43,11 @@ public sealed class LocalFilesTests
         Assert.Equal(created.DeviceUuid, loaded.DeviceUuid);
         Assert.Equal(7, loaded.DeviceId);
         Assert.Equal(AgentVersion.Current, loaded.AgentVersionValue);
+
+        // A file that another process holds locked is not taken for a missing one.
+        using (new FileStream(AgentPaths.DeviceFile, FileMode.Open, FileAccess.Read, FileShare.None))
+            Assert.ThrowsAny<IOException>(DeviceIdentity.LoadOrCreate);
+        Assert.Equal(created.DeviceUuid, DeviceIdentity.LoadOrCreate().DeviceUuid);
     }
 
     [Fact]
