@@ -70,7 +70,8 @@ public static class PipeTransport
         try
         {
             using var client = new NamedPipeClientStream(
-                ".", PipeName, PipeDirection.InOut, PipeOptions.Asynchronous);
+                ".", PipeName, PipeAccessRights.WriteData, PipeOptions.Asynchronous,
+                System.Security.Principal.TokenImpersonationLevel.None, HandleInheritability.None);
             await client.ConnectAsync(timeoutMs, ct);
 
             await client.WriteAsync(bytes, ct);
